@@ -30,6 +30,14 @@ internal static class Asset
         return field?.fieldValue.stringValue ?? "";
     }
 
+    // Reads an object field out of a vanilla EntityStateConfiguration.
+    public static T EscObject<T>(string escKey, string fieldName) where T : Object
+    {
+        var field = FindEscField(escKey, fieldName);
+        // Yields null when the configuration or field is missing, or holds another type.
+        return field?.fieldValue.objectValue as T;
+    }
+
     private static SerializedField? FindEscField(string escKey, string fieldName)
     {
         var esc = Load<EntityStateConfiguration>(escKey);

@@ -169,7 +169,8 @@ public class SingularityController : MonoBehaviour
         }
         age += Time.fixedDeltaTime;
         pulseTimer -= Time.fixedDeltaTime;
-        if (pulseTimer <= 0f)
+        // The implosion takes the place of a pulse due at the very end, so the duration holds nine.
+        if (pulseTimer <= 0f && age < LemurianProjectiles.SingularityDuration - PulseInterval / 2f)
         {
             // Adding rather than resetting keeps the cadence steady when a frame overshoots.
             pulseTimer += PulseInterval;

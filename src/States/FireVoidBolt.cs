@@ -13,6 +13,8 @@ namespace VoidLemurian.States {
 
     private float duration;
 
+    protected virtual float DamageCoefficient => damageCoefficient;
+
     public override void OnEnter() {
       base.OnEnter();
       // At 1.0 attack speed the state lasts 0.45 seconds; the base is shorter than the barrage's
@@ -33,7 +35,7 @@ namespace VoidLemurian.States {
           position = aimRay.origin,
           rotation = Util.QuaternionSafeLookRotation(aimRay.direction),
           owner = gameObject,
-          damage = damageStat * damageCoefficient,
+          damage = damageStat * DamageCoefficient,
           force = force,
           crit = RollCrit()
         });
