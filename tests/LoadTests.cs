@@ -9,6 +9,7 @@ using RoR2.Skills;
 using UnityEngine;
 using VoidLemurian.States;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace VoidLemurian.Tests;
 
@@ -112,6 +113,8 @@ public class LoadTests : GameTest
         AssertColor(Expected(abyss, 1.1f), VoidAssets.Portrait.GetPixels()[0]);
         foreach (var material in new[] { VoidAssets.AbyssMaterial, VoidAssets.StarlessMaterial, VoidAssets.WhelpMaterial })
         {
+            Assert.NotSame(Asset<Material>("RoR2/Base/Lemurian/matLemurian.mat").GetTexture("_EmTex"), material.GetTexture("_EmTex"));
+            Assert.NotSame(VoidAssets.ElderMaterial.GetTexture("_EmTex"), material.GetTexture("_EmTex"));
             var emission = Pixels(material.GetTexture("_EmTex"))[0];
             Assert.True(emission.r == emission.g && emission.g == emission.b);
             Assert.True(material.IsKeywordEnabled("FRESNEL_EMISSION"));
@@ -126,6 +129,12 @@ public class LoadTests : GameTest
         Assert.NotNull(VoidAssets.BarnacleIcon);
         Assert.Same(VoidAssets.WhelpPortrait, VoidAssets.BroodIcon.texture);
 
+        // Effects and the overlay are the game's own, but for the two clones.
+        var blink = Asset<EntityStateConfiguration>("RoR2/DLC1/VoidSurvivor/EntityStates.VoidSurvivor.VoidBlinkBase+VoidBlinkUp.asset").serializedFieldsCollection.serializedFields;
+        Assert.Equal(new Object[] { VoidAssets.BlinkVfx, VoidAssets.BlinkMuzzleflash, VoidAssets.BlinkOverlay }, blink.Take(3).Select(f => f.fieldValue.objectValue));
+        Assert.Same(Asset<EntityStateConfiguration>("RoR2/DLC1/VoidSurvivor/EntityStates.VoidSurvivor.Weapon.FireMegaBlasterSmall.asset").serializedFieldsCollection.serializedFields[0].fieldValue.objectValue, VoidAssets.BoltMuzzleflash);
+        Assert.Same(Asset<EntityStateConfiguration>("RoR2/DLC1/VoidSurvivor/EntityStates.VoidSurvivor.Weapon.FireMegaBlasterBig.asset").serializedFieldsCollection.serializedFields[0].fieldValue.objectValue, VoidAssets.HorizonMuzzleflash);
+        Assert.Equal("VoidLemurianHorizonCharge", VoidAssets.HorizonCharge.name);
         var breath = VoidAssets.BreathEffect;
         Assert.Equal("VoidLemurianBreathEffect", breath.name);
         Assert.All(breath.GetComponentsInChildren<ParticleSystem>(true), p => Assert.Equal(ParticleSystemScalingMode.Hierarchy, p.main.scalingMode));

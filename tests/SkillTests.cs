@@ -192,7 +192,8 @@ public class SpecialTests : GameTest
     {
         var body = Player("NullDomain");
         body.baseCrit = 0f;
-        // Pulses and detonation deal 9 x 40% + 1000% of 12 = 163.2.
+        body.baseDamage = 10f;
+        // Pulses and detonation deal 9 x 4 + 100 = 136.
         CharacterBody Enemy(float x, float maxHealth, float health)
         {
             var enemy = Monster(x, 12f);
@@ -200,19 +201,19 @@ public class SpecialTests : GameTest
             enemy.healthComponent.health = health;
             return enemy;
         }
-        var weak = Enemy(-4f, 200f, 200f);
-        var justUnder = Enemy(-2f, 1000f, 463f);
+        var weak = Enemy(-4f, 150f, 150f);
+        var atThreshold = Enemy(-2f, 1000f, 436f);
         var healthy = Enemy(0f, 500f, 500f);
-        var boss = Enemy(2f, 200f, 200f);
+        var boss = Enemy(2f, 150f, 150f);
         boss.isBoss = true;
-        var champion = Enemy(4f, 200f, 200f);
+        var champion = Enemy(4f, 150f, 150f);
         champion.isChampion = true;
         Aim(body, new Vector3(0f, 0f, 12f));
         body.skillLocator.special.ExecuteIfReady();
         World.Advance(4f);
         Assert.False(weak);
-        Assert.False(justUnder);
+        Assert.False(atThreshold);
         Assert.True(healthy && boss && champion);
-        Assert.Equal(36.8f, boss.healthComponent.health, 2);
+        Assert.Equal(14f, boss.healthComponent.health, 3);
     }
 }

@@ -52,6 +52,8 @@ public class SummonTests : GameTest
         Assert.True(body.HasBuff(RoR2Content.Buffs.Cloak) && body.HasBuff(RoR2Content.Buffs.CloakSpeed));
         var near = Monster(4f, 8f);
         var far = Monster(4f, 20f);
+        // The burst follows the owner's damage, not the mirror's.
+        body.baseDamage = 20f;
         World.Advance(3.1f);
         Assert.False(body.HasBuff(RoR2Content.Buffs.Cloak));
         World.Advance(8.8f);
@@ -155,15 +157,15 @@ public class SummonTests : GameTest
         var masters = Enumerable.Range(0, 3).Select(_ => Build.Summon(Summons.WhelpMaster, body, Vector3.zero, 0f, false)).ToArray();
         SummonTracker.Track(body, "whelp", masters[0], 2);
         SummonTracker.Track(body, "whelp", masters[1], 2);
-        // The first dies on its own: the third fits without killing the second.
-        Object.Destroy(masters[0].GetBody().gameObject);
+        // The second dies on its own: the third fits without killing the first.
+        Object.Destroy(masters[1].GetBody().gameObject);
         SummonTracker.Track(body, "whelp", masters[2], 2);
-        Assert.True(masters[1].GetBody());
+        Assert.True(masters[0].GetBody());
         // A fourth pushes out the oldest living one; other groups keep their own count.
         var fourth = Build.Summon(Summons.WhelpMaster, body, Vector3.zero, 0f, false);
         SummonTracker.Track(body, "whelp", fourth, 2);
         SummonTracker.Track(body, "mirror", Build.Summon(Summons.MirrorMaster, body, Vector3.zero, 0f, false), 1);
-        Assert.False(masters[1]);
+        Assert.False(masters[0]);
         Assert.True(masters[2] && fourth);
     }
 }
