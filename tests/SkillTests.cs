@@ -116,7 +116,11 @@ public class SpecialTests : GameTest
         Assert.Equal(4f * body.damage, burst.damageDealt, 3);
         Assert.Equal(DamageType.Nullify, burst.damageInfo.damageType.damageType);
         Assert.Equal(DamageSource.Utility, burst.damageInfo.damageType.damageSource);
-        // Hittable again once it emerged.
+        // Hittable again once it emerged, also from a rift cut short.
+        World.Advance(6f);
+        Assert.True(body.skillLocator.utility.ExecuteIfReady());
+        EntityStateMachine.FindByCustomName(body.gameObject, "Body").SetNextStateToMain();
+        Assert.Equal(2, HitsOn(enemy).Count);
         Hit(body, enemy, 1f);
         Assert.Single(HitsOn(body));
     }

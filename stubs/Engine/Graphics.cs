@@ -115,7 +115,6 @@ namespace UnityEngine {
     public void SetTexture(string property, Texture value) => textures[property] = value;
     public Color GetColor(string property) => colors.TryGetValue(property, out Color c) ? c : default;
     public void SetColor(string property, Color value) => colors[property] = value;
-    public float GetFloat(string property) => floats.TryGetValue(property, out float f) ? f : 0f;
     public void SetFloat(string property, float value) => floats[property] = value;
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
     public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);

@@ -193,7 +193,6 @@ namespace UnityEngine {
     public static void InitState(int seed) => random = new System.Random(seed);
     public static float value => (float)random.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
-    public static int Range(int min, int max) => random.Next(min, max);
 
     public static Vector2 insideUnitCircle {
       get {

@@ -93,8 +93,6 @@ namespace UnityEngine {
     public Transform transform { get; }
     public GameObject gameObject => this;
 
-    public void SetActive(bool value) => activeSelf = value;
-
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
     public Component AddComponent(Type type) {
@@ -304,7 +302,6 @@ namespace UnityEngine {
     public static float fixedDeltaTime => 1f / 60f;
     public static float deltaTime => fixedDeltaTime;
     public static float fixedTime => (float)(steps / 60.0);
-    public static float time => fixedTime;
   }
 
   public class UnityException : Exception {

@@ -179,7 +179,6 @@ namespace RoR2 {
 
   public class InputBankTest : MonoBehaviour {
     public Vector3 aimDirection = Vector3.forward;
-    public Vector3 moveVector;
     public ButtonState jump;
 
     public Vector3 aimOrigin => GetComponent<CharacterBody>().corePosition;

@@ -31,8 +31,7 @@ namespace BepInEx {
     [Flags]
     public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-    public string DependencyGUID { get; }
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) => this.DependencyGUID = DependencyGUID;
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
   }
 
   public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour {
@@ -53,8 +52,6 @@ namespace BepInEx.Logging {
     public ManualLogSource(string sourceName) => SourceName = sourceName;
 
     void Log(string level, object data) => UnityEngine.Debug.Write($"[{level}:{SourceName}] {data}");
-    public void LogInfo(object data) => Log("Info", data);
-    public void LogMessage(object data) => Log("Message", data);
     public void LogWarning(object data) => Log("Warning", data);
     public void LogError(object data) => Log("Error", data);
   }

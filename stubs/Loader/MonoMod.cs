@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 
 namespace MonoMod.RuntimeDetour {
-  public class Hook : IDisposable {
+  public class Hook {
     static readonly List<Hook> active = new List<Hook>();
     readonly MethodBase from;
     readonly MethodInfo to;
@@ -17,8 +17,6 @@ namespace MonoMod.RuntimeDetour {
       this.to = to;
       active.Add(this);
     }
-
-    public void Dispose() => active.Remove(this);
 
     // The original wrapped in every hook on it, the newest outermost.
     internal static Func<T1, T2, TResult> Chain<T1, T2, TResult>(MethodBase from, Func<T1, T2, TResult> orig) {
