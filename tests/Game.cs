@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 namespace VoidLemurian.Tests;
 
 // Loads the plug-in once as the loader and the game do, then gives each test a fresh stage.
-public abstract class GameTest
+public abstract class GameTest : System.IDisposable
 {
     public static readonly string[] LoadLog;
     protected readonly List<DamageReport> hits = new();
@@ -41,6 +41,9 @@ public abstract class GameTest
         Debug.lines.Clear();
         GlobalEventManager.onServerDamageDealt += hits.Add;
     }
+
+    // Only the running test records damage.
+    public void Dispose() => GlobalEventManager.onServerDamageDealt -= hits.Add;
 
     protected static T Asset<T>(string key) where T : Object => Addressables.LoadAssetAsync<T>(key).WaitForCompletion();
 
