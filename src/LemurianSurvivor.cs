@@ -175,8 +175,8 @@ namespace VoidLemurian
             // The display is not networked (false) because it exists only in the character select
             // menu.
             DisplayPrefab = PrefabAPI.InstantiateClone(BodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject, "VoidLemurianDisplay", false);
-            // The display is scaled independently of the body so it fits the menu pedestal.
-            DisplayPrefab.transform.localScale = Vector3.one * 0.095f;
+            // The display's own scale comes on top of the body shrink so it fits the menu pedestal.
+            DisplayPrefab.transform.localScale *= DisplayScale;
             UnityEngine.Object.DestroyImmediate(DisplayPrefab.GetComponent<HurtBoxGroup>());
             // Hurtboxes and aim targets are destroyed along with their GameObjects so the menu
             // model has no combat colliders.

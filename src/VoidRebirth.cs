@@ -90,9 +90,9 @@ namespace VoidLemurian {
       // Respawn uses bodyPrefab, so it is swapped to the whelp just for this call.
       master.bodyPrefab = Summons.WhelpBody;
       CharacterBody whelp = master.Respawn(master.deathFootPosition, Quaternion.identity, true);
-      // Setting originalBodyPrefab back to the saved prefab keeps later respawns from reusing the
+      // Setting bodyPrefab back to the saved prefab keeps later respawns from reusing the
       // whelp body.
-      master.originalBodyPrefab = goldBodyPrefab;
+      master.bodyPrefab = goldBodyPrefab;
 
       if (!whelp) {
         return;

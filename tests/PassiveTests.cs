@@ -73,7 +73,8 @@ public class PassiveTests : GameTest
         Assert.Null(master.GetBody());
         World.Advance(0.2f);
         var whelp = master.GetBody();
-        Assert.Same(Summons.WhelpBody, master.bodyPrefab);
+        // Later respawns use the survivor again, not the whelp.
+        Assert.Same(LemurianSurvivor.BodyPrefab, master.bodyPrefab);
         Assert.Equal(BodyCatalog.FindBodyIndex(Summons.WhelpBody), whelp.bodyIndex);
         Assert.Equal(new Vector3(5f, 0f, 5f).ToString(), whelp.footPosition.ToString());
         Assert.Equal(3, whelp.inventory.GetItemCount((ItemIndex)7));

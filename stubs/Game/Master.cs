@@ -14,7 +14,7 @@ namespace RoR2 {
   public class CharacterMaster : MonoBehaviour {
     static readonly MethodInfo tryRevive = typeof(CharacterMaster).GetMethod(nameof(TryReviveOnBodyDeath), BindingFlags.Instance | BindingFlags.NonPublic);
 
-    public GameObject bodyPrefab, originalBodyPrefab;
+    public GameObject bodyPrefab;
     public TeamIndex teamIndex = TeamIndex.Monster;
     internal readonly List<Skills.SkillDef> loadout = new List<Skills.SkillDef>();
     CharacterBody body;

@@ -76,8 +76,8 @@ namespace RoR2 {
   public static class Run {
     static int stageCount;
 
-    // Clears the world but for kept objects and players' masters; those masters go back to their
-    // original body and spawn anew.
+    // Clears the world but for kept objects and players' masters; those masters spawn their body
+    // anew.
     public static Stage StartStage() {
       foreach (GameObject go in World.liveObjects) {
         if (go && !go.transform.parent && !World.kept.Contains(go) && !go.GetComponent<PlayerCharacterMasterController>()) Object.Destroy(go);
@@ -85,7 +85,6 @@ namespace RoR2 {
       UnityEngine.Debug.Log($"stage {++stageCount}");
       Stage stage = new GameObject("Stage").AddComponent<Stage>();
       foreach (CharacterMaster master in Object.FindObjectsOfType<CharacterMaster>()) {
-        if (master.originalBodyPrefab) master.bodyPrefab = master.originalBodyPrefab;
         master.Respawn(Vector3.zero, Quaternion.identity);
       }
       return stage;
