@@ -18,15 +18,15 @@ internal static class LemurianPassive
 
     public static bool HasSkill(CharacterBody body, SkillDef skill)
     {
-        // The explicit bool casts use Unity's destroyed-object check on each reference.
-        return (bool)body && (bool)body.skillLocator && (bool)skill && (bool)body.skillLocator.FindSkillByDef(skill);
+        // Each reference goes through Unity's destroyed-object check.
+        return body && body.skillLocator && skill && body.skillLocator.FindSkillByDef(skill);
     }
 
     private static bool HasDevouringAbyss(CharacterBody body)
     {
         // Excluding BodyIndex.None stops a match while the body index is still unresolved and
         // equals None.
-        return (bool)body && body.bodyIndex == LemurianSurvivor.BodyIndex && body.bodyIndex != BodyIndex.None
+        return body && body.bodyIndex == LemurianSurvivor.BodyIndex && body.bodyIndex != BodyIndex.None
             && HasSkill(body, LemurianSurvivor.DevouringPassive);
     }
 

@@ -28,7 +28,7 @@ namespace VoidLemurian.States
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if ((bool)base.isAuthority && base.fixedAge >= duration)
+            if (base.isAuthority && base.fixedAge >= duration)
             {
                 base.outer.SetNextState(new FireEventHorizon());
             }
@@ -38,7 +38,7 @@ namespace VoidLemurian.States
         {
             // Removed on exit, so the mouth effect goes away whether charging finishes or is
             // interrupted.
-            if ((bool)chargeInstance)
+            if (chargeInstance)
             {
                 EntityState.Destroy(chargeInstance);
             }
