@@ -79,7 +79,7 @@ internal static class LemurianProjectiles
         NullDomain.GetComponent<ProjectileDamage>().damageType = FromSkill(DamageSource.Special);
         var explosion = NullDomain.GetComponent<ProjectileImpactExplosion>();
         explosion.blastAttackerFiltering = AttackerFiltering.NeverHitSelf;
-        explosion.blastDamageCoefficient = 10f;
+        explosion.blastDamageCoefficient = NullDomainExplosionDamage;
         explosion.blastProcCoefficient = 1f;
         explosion.falloffModel = BlastAttack.FalloffModel.None;
         // The vanilla child projectiles are turned off; the pulses and execute come from

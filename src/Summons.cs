@@ -81,7 +81,7 @@ namespace VoidLemurian
         {
             GameObject mesh = WhelpBody.GetComponent<ModelLocator>().modelTransform.gameObject;
             var renderers = Build.PrepareMeshes(mesh, "RoR2/Base/Lemurian/skinLemurianBodyDefault_params.asset", VoidAssets.WhelpMaterial);
-            SkinDef whelp = Build.Skin("WHELP", mesh, renderers, VoidAssets.WhelpMaterial, new Color(.09f, .03f, .18f), new Color(.62f, .22f, 1f), new Color(.24f, .08f, .42f), new Color(1f, .45f, 1f));
+            SkinDef whelp = Build.Skin("WHELP", mesh, renderers, VoidAssets.WhelpMaterial, new Color(.09f, .03f, .18f), VoidAssets.VoidPurple, new Color(.24f, .08f, .42f), new Color(1f, .45f, 1f));
             mesh.GetComponent<ModelSkinController>().skins = new[] { whelp };
         }
 

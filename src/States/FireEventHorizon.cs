@@ -30,7 +30,7 @@ namespace VoidLemurian.States {
           position = aimRay.origin,
           rotation = Util.QuaternionSafeLookRotation(aimRay.direction),
           owner = gameObject,
-          damage = damageStat * 3f,
+          damage = damageStat * LemurianProjectiles.HorizonOrbDamage,
           force = 2000f,
           crit = RollCrit()
         });

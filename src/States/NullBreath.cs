@@ -117,7 +117,7 @@ namespace VoidLemurian.States {
         procCoefficient = procCoefficientPerTick,
         maxDistance = maxDistance,
         smartCollision = true,
-        damageType = new DamageTypeCombo((DamageType)32768, DamageTypeExtended.Generic, DamageSource.Secondary),
+        damageType = new DamageTypeCombo(DamageType.Nullify, DamageTypeExtended.Generic, DamageSource.Secondary),
         damageColorIndex = DamageColorIndex.Void
       }.Fire();
     }
