@@ -159,15 +159,15 @@ namespace VoidLemurian
 
         private static void CreateSkins()
         {
-            GameObject mesh = BodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject;
+            GameObject model = BodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject;
             // Renderers are prepared once and shared by all three skins, so every skin must cover
             // the same renderer set.
-            var renderers = Build.PrepareMeshes(mesh, VanillaSkinParams, VoidAssets.AbyssMaterial);
-            SkinDef abyss = Build.Skin("ABYSS", mesh, renderers, VoidAssets.AbyssMaterial, new Color(.09f, .03f, .18f), VoidAssets.VoidPurple, new Color(.24f, .08f, .42f), new Color(1f, .45f, 1f));
-            SkinDef starless = Build.Skin("STARLESS", mesh, renderers, VoidAssets.StarlessMaterial, new Color(.02f, .02f, .04f), new Color(.55f, .9f, 1f), new Color(.13f, .15f, .25f), new Color(.92f, .96f, 1f));
-            SkinDef elder = Build.Skin("ELDER", mesh, renderers, VoidAssets.ElderMaterial, new Color(.55f, .18f, .1f), new Color(.95f, .6f, .2f), new Color(.35f, .25f, .15f), new Color(.86f, .73f, .27f));
+            var renderers = Build.PrepareMeshes(model, VanillaSkinParams, VoidAssets.AbyssMaterial);
+            SkinDef abyss = Build.Skin("ABYSS", model, renderers, VoidAssets.AbyssMaterial, new Color(.09f, .03f, .18f), VoidAssets.VoidPurple, new Color(.24f, .08f, .42f), new Color(1f, .45f, 1f));
+            SkinDef starless = Build.Skin("STARLESS", model, renderers, VoidAssets.StarlessMaterial, new Color(.02f, .02f, .04f), new Color(.55f, .9f, 1f), new Color(.13f, .15f, .25f), new Color(.92f, .96f, 1f));
+            SkinDef elder = Build.Skin("ELDER", model, renderers, VoidAssets.ElderMaterial, new Color(.55f, .18f, .1f), new Color(.95f, .6f, .2f), new Color(.35f, .25f, .15f), new Color(.86f, .73f, .27f));
             // The order of this array defines skin indices; the first entry is the default skin.
-            mesh.GetComponent<ModelSkinController>().skins = new[] { abyss, starless, elder };
+            model.GetComponent<ModelSkinController>().skins = new[] { abyss, starless, elder };
         }
 
         private static void CreateDisplay()

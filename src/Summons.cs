@@ -79,10 +79,10 @@ namespace VoidLemurian
 
         private static void CreateWhelpSkin()
         {
-            GameObject mesh = WhelpBody.GetComponent<ModelLocator>().modelTransform.gameObject;
-            var renderers = Build.PrepareMeshes(mesh, "RoR2/Base/Lemurian/skinLemurianBodyDefault_params.asset", VoidAssets.WhelpMaterial);
-            SkinDef whelp = Build.Skin("WHELP", mesh, renderers, VoidAssets.WhelpMaterial, new Color(.09f, .03f, .18f), VoidAssets.VoidPurple, new Color(.24f, .08f, .42f), new Color(1f, .45f, 1f));
-            mesh.GetComponent<ModelSkinController>().skins = new[] { whelp };
+            GameObject model = WhelpBody.GetComponent<ModelLocator>().modelTransform.gameObject;
+            var renderers = Build.PrepareMeshes(model, "RoR2/Base/Lemurian/skinLemurianBodyDefault_params.asset", VoidAssets.WhelpMaterial);
+            SkinDef whelp = Build.Skin("WHELP", model, renderers, VoidAssets.WhelpMaterial, new Color(.09f, .03f, .18f), VoidAssets.VoidPurple, new Color(.24f, .08f, .42f), new Color(1f, .45f, 1f));
+            model.GetComponent<ModelSkinController>().skins = new[] { whelp };
         }
 
         private static void CreateWhelpMaster()
@@ -112,15 +112,15 @@ namespace VoidLemurian
             body.subtitleNameToken = "VOIDLEMURIAN_SUBTITLE";
             // With no pod prefab, the mirror body does not spawn in a drop pod.
             body.preferredPodPrefab = null;
-            GameObject mesh = MirrorBody.GetComponent<ModelLocator>().modelTransform.gameObject;
-            var skinned = mesh.GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            var base1 = new CharacterModel.RendererInfo[skinned.Length];
+            GameObject model = MirrorBody.GetComponent<ModelLocator>().modelTransform.gameObject;
+            var skinned = model.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            var baseInfos = new CharacterModel.RendererInfo[skinned.Length];
             // Base renderer infos are rebuilt from the skinned meshes so the mirror always shows
             // the starless material, even outside the skin system.
-            for (int i = 0; i < skinned.Length; i++) base1[i] = Build.RendererInfo(skinned[i], VoidAssets.StarlessMaterial);
-            mesh.GetComponent<CharacterModel>().baseRendererInfos = base1;
-            SkinDef starless = Build.Skin("MIRROR", mesh, skinned, VoidAssets.StarlessMaterial, new Color(.02f, .02f, .04f), new Color(.55f, .9f, 1f), new Color(.13f, .15f, .25f), new Color(.92f, .96f, 1f));
-            mesh.GetComponent<ModelSkinController>().skins = new[] { starless };
+            for (int i = 0; i < skinned.Length; i++) baseInfos[i] = Build.RendererInfo(skinned[i], VoidAssets.StarlessMaterial);
+            model.GetComponent<CharacterModel>().baseRendererInfos = baseInfos;
+            SkinDef starless = Build.Skin("MIRROR", model, skinned, VoidAssets.StarlessMaterial, new Color(.02f, .02f, .04f), new Color(.55f, .9f, 1f), new Color(.13f, .15f, .25f), new Color(.92f, .96f, 1f));
+            model.GetComponent<ModelSkinController>().skins = new[] { starless };
             ContentAddition.AddBody(MirrorBody);
 
             // The mirror reuses the hero master's AI drivers and only swaps the body it spawns.

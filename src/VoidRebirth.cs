@@ -86,13 +86,13 @@ namespace VoidLemurian {
       pending = false;
       CharacterMaster master = GetComponent<CharacterMaster>();
 
-      GameObject goldBodyPrefab = master.bodyPrefab;
+      GameObject originalBodyPrefab = master.bodyPrefab;
       // Respawn uses bodyPrefab, so it is swapped to the whelp just for this call.
       master.bodyPrefab = Summons.WhelpBody;
       CharacterBody whelp = master.Respawn(master.deathFootPosition, Quaternion.identity, true);
       // Setting bodyPrefab back to the saved prefab keeps later respawns from reusing the
       // whelp body.
-      master.bodyPrefab = goldBodyPrefab;
+      master.bodyPrefab = originalBodyPrefab;
 
       if (!whelp) {
         return;
